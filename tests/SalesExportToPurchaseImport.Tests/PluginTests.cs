@@ -19,11 +19,12 @@ namespace SalesExportToPurchaseImport.Tests
     {
         static readonly string PluginFolder = Path.GetDirectoryName(typeof(SalesExportToPurchaseImportPlugin).Assembly.Location);
         readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        string Configured => Path.Combine(temp, "out", "missing");
 
         public PluginTests()
         {
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(temp, "eventlog"));
-            SetPath(Path.Combine(temp, "out", "missing"));
+            SetPath(Configured);
         }
 
         public void Dispose()
@@ -74,7 +75,7 @@ namespace SalesExportToPurchaseImport.Tests
         [Fact]
         public void ExportsTheBillAsAPurchaseImportWorkbook()
         {
-            var sheet = Export(Path.Combine(temp, "out", "missing"), Row("Paracetamol", 10, 0.5m), Row("Syrup", 4, 2m));
+            var sheet = Export(Configured, Row("Paracetamol", 10, 0.5m), Row("Syrup", 4, 2m));
             Assert.Equal("Product Name", sheet.Cells["A1"].Value);
             Assert.Equal("Rate", sheet.Cells["G1"].Value);
             Assert.Equal("Selling Rate", sheet.Cells["S1"].Value);
@@ -95,7 +96,7 @@ namespace SalesExportToPurchaseImport.Tests
         [Fact]
         public void DiscountIsZeroWhenQuantityIsMissingOrNotANumber()
         {
-            var sheet = Export(Path.Combine(temp, "out", "missing"), Row("NoQty", null, 3m), Row("BadQty", "ten", 3m));
+            var sheet = Export(Configured, Row("NoQty", null, 3m), Row("BadQty", "ten", 3m));
             Assert.Equal(0m, Convert.ToDecimal(sheet.Cells["J2"].Value));
             Assert.Equal(0m, Convert.ToDecimal(sheet.Cells["J3"].Value));
             Assert.Equal("ten", sheet.Cells["H3"].Value);
