@@ -17,7 +17,9 @@ namespace SalesExportToPurchaseImport.Tests
     // One class: the tests change the plug-in's dll.config and the event log folder, so they never run side by side.
     public class PluginTests : IDisposable
     {
-        static readonly string PluginFolder = Path.GetDirectoryName(typeof(SalesExportToPurchaseImportPlugin).Assembly.Location);
+        const string FileName = "77-Sree_Medicals-City_Pharma.xlsx";
+        static readonly string PluginDll = typeof(SalesExportToPurchaseImportPlugin).Assembly.Location;
+        static readonly string PluginFolder = Path.GetDirectoryName(PluginDll);
         readonly string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         string Configured => Path.Combine(temp, "out", "missing");
 
@@ -35,7 +37,7 @@ namespace SalesExportToPurchaseImport.Tests
 
         static void SetPath(string value)
         {
-            var config = ConfigurationManager.OpenExeConfiguration(typeof(SalesExportToPurchaseImportPlugin).Assembly.Location);
+            var config = ConfigurationManager.OpenExeConfiguration(PluginDll);
             config.AppSettings.Settings["path"].Value = value;
             config.Save();
         }
@@ -59,7 +61,7 @@ namespace SalesExportToPurchaseImport.Tests
         static ExcelWorksheet Export(string folder, params ExpandoObject[] rows)
         {
             LoadPlugin().Func(rows.ToList());
-            var file = new FileInfo(Path.Combine(folder, "77-Sree_Medicals-City_Pharma.xlsx"));
+            var file = new FileInfo(Path.Combine(folder, FileName));
             Assert.True(file.Exists, file.FullName);
             return new ExcelPackage(file).Workbook.Worksheets["SalesInvoice"];
         }
@@ -107,8 +109,7 @@ namespace SalesExportToPurchaseImport.Tests
         {
             SetPath("");
             var folder = Path.Combine(PluginFolder, @"export\");
-            var file = Path.Combine(folder, "77-Sree_Medicals-City_Pharma.xlsx");
-            File.Delete(file);
+            File.Delete(Path.Combine(folder, FileName));
             Assert.Equal("Paracetamol", Export(folder, Row("Paracetamol", 1, 0m)).Cells["A2"].Value);
         }
 
