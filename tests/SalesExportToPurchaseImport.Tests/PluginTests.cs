@@ -93,6 +93,10 @@ namespace SalesExportToPurchaseImport.Tests
             foreach (var cell in new[] { "C2", "D2", "P2" })
                 Assert.Equal(shortDate, sheet.Cells[cell].Style.Numberformat.Format);
             Assert.Null(sheet.Cells["A4"].Value);
+
+            var again = Export(Configured, Row("Aspirin", 1, 0m));
+            Assert.Equal("Aspirin", again.Cells["A2"].Value);
+            Assert.Null(again.Cells["A3"].Value);
         }
 
         [Fact]

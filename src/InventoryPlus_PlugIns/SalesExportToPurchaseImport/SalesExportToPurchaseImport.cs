@@ -144,7 +144,7 @@ namespace SalesExportToPurchaseImport
                 }
                 outputPath = Path.Combine(outputPath, GetSafeFilename(filename));
 
-                using (ExcelPackage excel = new ExcelPackage(new System.IO.FileInfo(outputPath)))
+                using (ExcelPackage excel = new ExcelPackage())
                 {
                     excel.Workbook.Worksheets.Add("SalesInvoice");
 
@@ -252,7 +252,7 @@ namespace SalesExportToPurchaseImport
                         recount++;
                     }
 
-                    excel.Save();
+                    excel.SaveAs(new System.IO.FileInfo(outputPath));
                 }
                 inputStream = null;
 
