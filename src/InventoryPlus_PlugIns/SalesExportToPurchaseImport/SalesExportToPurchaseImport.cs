@@ -242,17 +242,17 @@ namespace SalesExportToPurchaseImport
                         excel.Workbook.Worksheets["SalesInvoice"].Cells["S" + recount].Value = item.rate;
 
                         excel.Workbook.Worksheets["SalesInvoice"].Cells["C" + recount].Style.Numberformat.Format =
-                                           System.Globalization.CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
+                                           CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
                         excel.Workbook.Worksheets["SalesInvoice"].Cells["D" + recount].Style.Numberformat.Format =
-                                           System.Globalization.CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
+                                           CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
 
                         excel.Workbook.Worksheets["SalesInvoice"].Cells["P" + recount].Style.Numberformat.Format =
-                                           System.Globalization.CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
+                                           CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
 
                         recount++;
                     }
 
-                    excel.SaveAs(new System.IO.FileInfo(outputPath));
+                    excel.SaveAs(new FileInfo(outputPath));
                 }
                 inputStream = null;
 
