@@ -254,8 +254,6 @@ namespace SalesExportToPurchaseImport
 
                     excel.SaveAs(new FileInfo(outputPath));
                 }
-                inputStream = null;
-
             }
             catch (Exception ex)
             {
