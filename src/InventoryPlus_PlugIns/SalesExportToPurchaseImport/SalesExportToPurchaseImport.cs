@@ -184,7 +184,7 @@ namespace SalesExportToPurchaseImport
 
                     excel.Workbook.Worksheets["SalesInvoice"].Cells["S1"].Value = "Selling Rate";
 
-                    long recount = 2;
+                    long row = 2;
 
                     foreach (var item in inputStream)
                     {
@@ -205,51 +205,51 @@ namespace SalesExportToPurchaseImport
                         catch { }
                         decimal amount = qty * discount;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["A" + recount].Value = item.item_name;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["A" + row].Value = item.item_name;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["B" + recount].Value = item.batch_no;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["B" + row].Value = item.batch_no;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["C" + recount].Value = item.batch_date;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["C" + row].Value = item.batch_date;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["D" + recount].Value = item.expire_date;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["D" + row].Value = item.expire_date;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["E" + recount].Value = item.mrp;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["E" + row].Value = item.mrp;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["F" + recount].Value = item.landing_cost;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["F" + row].Value = item.landing_cost;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["G" + recount].Value = item.landing_cost;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["G" + row].Value = item.landing_cost;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["H" + recount].Value = item.qty;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["H" + row].Value = item.qty;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["I" + recount].Value = item.qty_free;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["I" + row].Value = item.qty_free;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["J" + recount].Value = amount;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["J" + row].Value = amount;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["K" + recount].Value = item.unit_type;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["K" + row].Value = item.unit_type;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["L" + recount].Value = item.tax_per;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["L" + row].Value = item.tax_per;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["M" + recount].Value = item.sec_tax_per;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["M" + row].Value = item.sec_tax_per;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["N" + recount].Value = item.inter_tax_per;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["N" + row].Value = item.inter_tax_per;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["O" + recount].Value = item.billno;
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["P" + recount].Value = item.billdt;
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["Q" + recount].Value = item.cust_name;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["O" + row].Value = item.billno;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["P" + row].Value = item.billdt;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["Q" + row].Value = item.cust_name;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["R" + recount].Value = "1";
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["R" + row].Value = "1";
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["S" + recount].Value = item.rate;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["S" + row].Value = item.rate;
 
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["C" + recount].Style.Numberformat.Format =
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["C" + row].Style.Numberformat.Format =
                                            CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["D" + recount].Style.Numberformat.Format =
-                                           CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
-
-                        excel.Workbook.Worksheets["SalesInvoice"].Cells["P" + recount].Style.Numberformat.Format =
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["D" + row].Style.Numberformat.Format =
                                            CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
 
-                        recount++;
+                        excel.Workbook.Worksheets["SalesInvoice"].Cells["P" + row].Style.Numberformat.Format =
+                                           CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
+
+                        row++;
                     }
 
                     excel.SaveAs(new FileInfo(outputPath));
