@@ -20,6 +20,6 @@ namespace InventoryPlusPlugIn
 
         List<PluginType> Extention { get; }
 
-        void Func(dynamic inputStream);
+        void Func(dynamic rows);
     }
 }

@@ -123,14 +123,14 @@ namespace SalesExportToPurchaseImport
             return string.Join("_", filename.Split(Path.GetInvalidFileNameChars()));
 
         }
-        public void Func(dynamic inputStream)
+        public void Func(dynamic rows)
         {
             try
             {
-                if (inputStream == null)
+                if (rows == null)
                 { return; }
 
-                string filename = inputStream[0].billno.ToString() + "-" + inputStream[0].cust_name.Replace(" ", "_") + "-" + inputStream[0].company_name.Replace(" ", "_") + ".xlsx";
+                string filename = rows[0].billno.ToString() + "-" + rows[0].cust_name.Replace(" ", "_") + "-" + rows[0].company_name.Replace(" ", "_") + ".xlsx";
 
                 string outputPath = GetAppSetting("path");
 
@@ -186,7 +186,7 @@ namespace SalesExportToPurchaseImport
 
                     long row = 2;
 
-                    foreach (var item in inputStream)
+                    foreach (var item in rows)
                     {
                         decimal qty = 0;
                         decimal discount = 0;
